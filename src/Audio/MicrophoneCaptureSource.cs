@@ -6,7 +6,7 @@ namespace AirClip.Audio;
 /// <summary>
 /// Captures from an input device in shared mode, so other applications can keep using it.
 /// </summary>
-internal sealed class MicrophoneCaptureSource : IAudioCaptureSource
+internal class MicrophoneCaptureSource : IAudioCaptureSource
 {
     private readonly WasapiCapture _capture;
 

@@ -22,7 +22,7 @@ internal static class HotkeyParser
         var modifiers = HotkeyModifiers.None;
         var key = Keys.None;
 
-        foreach (var token in value.Split('+', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+        foreach (var token in value.Split('+').Select(part => part.Trim()).Where(part => part.Length > 0))
         {
             if (token.Equals("Ctrl", StringComparison.OrdinalIgnoreCase) ||
                 token.Equals("Control", StringComparison.OrdinalIgnoreCase))

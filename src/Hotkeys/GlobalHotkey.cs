@@ -25,7 +25,7 @@ internal sealed class GlobalHotkey : NativeWindow, IDisposable
         _hotkeyText = hotkeyText;
         _logger = logger;
         // The handle must exist before Register, since RegisterHotKey binds the shortcut to it.
-        CreateHandle(new CreateParams());
+        CreateHandle(new CreateParams { Caption = "" });
     }
 
     public event EventHandler? Pressed;

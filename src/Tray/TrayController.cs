@@ -648,7 +648,7 @@ internal sealed class TrayController : IDisposable
         // Strip any existing " (Pro)" suffix before deciding whether to add it, so repeated calls
         // never stack the suffix. For example, "∞  Auto (Pro)" goes back to "∞  Auto" and then
         // gets exactly one suffix if the feature is still unlicensed.
-        var baseText = (item.Text ?? "").Replace(" (Pro)", "", StringComparison.Ordinal);
+        var baseText = (item.Text ?? "").Replace(" (Pro)", "");
         item.Text = _features.IsLicensed(feature) ? baseText : $"{baseText} (Pro)";
     }
 

@@ -1,0 +1,9 @@
+namespace AirClip.Automation;
+
+internal enum AutomationCommand
+{
+    None,
+    Auto,
+    OneShot,
+    Stop
+}

@@ -1,0 +1,7 @@
+namespace AirClip.Config;
+
+internal enum CaptureMode
+{
+    Loopback,
+    VBCable
+}
