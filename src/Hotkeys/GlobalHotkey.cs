@@ -88,7 +88,16 @@ internal sealed class GlobalHotkey : NativeWindow, IDisposable
     public void Dispose()
     {
         Unregister();
-        DestroyHandle();
+        try
+        {
+            DestroyHandle();
+        }
+        catch (InvalidCastException)
+        {
+            // Mono's X11 driver takes every window it destroys for a control's. The window is then
+            // only released, and goes with the process.
+            ReleaseHandle();
+        }
     }
 
     [DllImport("user32.dll", SetLastError = true)]

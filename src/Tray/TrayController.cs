@@ -90,6 +90,7 @@ internal sealed class TrayController : IDisposable
         menu.Items.Add(CreateSectionHeader("Recorder"));
         menu.Items.Add(_manualRecordingItem);
         menu.Items.Add(_snapBackRecordingItem);
+        menu.Items.Add(_cueRecordingItem);
         menu.Items.Add(new ToolStripSeparator());
         menu.Items.Add(CreateSectionHeader("Smart Capture"));
         menu.Items.Add(_oneShotRecordingItem);
@@ -239,8 +240,9 @@ internal sealed class TrayController : IDisposable
             }
         }
 
-        // Idle is the point where the mini deck may write out state it held back during a capture.
-        if (status == AirClipStatus.Idle)
+        // Monitoring, the engine's idle status, is the point where the mini deck may write out state
+        // it held back during a capture.
+        if (status == AirClipStatus.Monitoring)
         {
             _miniDeck?.FlushPendingState();
         }
