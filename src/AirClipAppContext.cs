@@ -270,7 +270,7 @@ internal sealed class AirClipAppContext : ApplicationContext
 
     /// <summary>
     /// Armed counts as active, so a reload also waits while the engine is armed and not yet
-    /// recording.
+    /// recording: cue paused, auto armed and one-shot waiting.
     /// </summary>
     private bool IsRecordingActive()
     {
@@ -279,7 +279,12 @@ internal sealed class AirClipAppContext : ApplicationContext
             AirClipStatus.Recording or
             AirClipStatus.Paused or
             AirClipStatus.AutoPaused or
-            AirClipStatus.Armed;
+            AirClipStatus.Armed or
+            AirClipStatus.SnapBackRecording or
+            AirClipStatus.OneShotRecording or
+            AirClipStatus.CuePaused or
+            AirClipStatus.AutoArmed or
+            AirClipStatus.OneShotWaiting;
     }
 
     /// <summary>
@@ -397,7 +402,8 @@ internal sealed class AirClipAppContext : ApplicationContext
 
     private void UpdatePauseHotkeyRegistration(AirClipStatus status)
     {
-        var pauseStateActive = status is AirClipStatus.Recording or AirClipStatus.Paused or AirClipStatus.AutoPaused or AirClipStatus.Armed;
+        var pauseStateActive = status is AirClipStatus.Recording or AirClipStatus.Paused or AirClipStatus.AutoPaused or AirClipStatus.Armed
+            or AirClipStatus.SnapBackRecording or AirClipStatus.CuePaused;
         // When auto mode or one-shot is armed the pause hotkey stays unregistered, even in a
         // recording state.
         if (pauseStateActive && !_audioEngine.AutoModeArmed && !_audioEngine.OneShotArmed)

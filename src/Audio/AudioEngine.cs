@@ -477,9 +477,10 @@ internal sealed class AudioEngine : IDisposable
             }
 
             SuppressSystemSoundsIfEnabled();
-            // The pre-roll is anchored to the request time, not to when the start runs, so work
-            // between the key press and this call is not lost.
-            var preRoll = _listeningBuffer.SnapshotSince(startRequestTimestamp);
+            // The pre-roll of PreRollMilliseconds is anchored to the request time, not to when the
+            // start runs, so work between the key press and this call is not lost.
+            var preRoll = _listeningBuffer.SnapshotSince(startRequestTimestamp
+                - (long)Math.Round(Math.Max(0, _config.Recording.PreRollMilliseconds) / 1000d * Stopwatch.Frequency));
             _recordingManager.Start(CurrentWaveFormat(), preRoll);
             var startDelayMilliseconds = Stopwatch.GetElapsedTime(startRequestTimestamp).TotalMilliseconds;
             _logger.Info($"Manual recording arm delay: {startDelayMilliseconds:0.0} ms anchoredPreRollChunks={preRoll.Count}");

@@ -58,11 +58,7 @@ internal sealed class LicenseManager
 
     public static void OpenUri(Uri uri)
     {
-        Process.Start(new ProcessStartInfo
-        {
-            FileName = uri.ToString(),
-            UseShellExecute = true
-        });
+        ExplorerFolder.Open(uri.ToString());
     }
 
     public static void ShowFileInExplorer(string path)

@@ -777,11 +777,7 @@ internal sealed class TrayController : IDisposable
                 return;
             }
 
-            Process.Start(new ProcessStartInfo
-            {
-                FileName = path,
-                UseShellExecute = true
-            });
+            ExplorerFolder.Open(path);
         }
         catch (Exception ex)
         {

@@ -27,11 +27,28 @@ internal static class ExplorerFolder
 
         // UseShellExecute is required here, because a folder path can only be opened by the shell
         // and cannot be started as a program.
-        Process.Start(new ProcessStartInfo
+        Open(folderPath);
+    }
+
+    /// <summary>
+    /// Opens a folder, file or URL with the shell. Mono's shell execute finds xdg-open but then gives
+    /// up on any target that is not itself a program, so on Unix the target goes to xdg-open
+    /// directly, with the backslashes of Windows-style paths turned into slashes.
+    /// </summary>
+    public static void Open(string target)
+    {
+        try
         {
-            FileName = folderPath,
-            UseShellExecute = true
-        });
+            Process.Start(new ProcessStartInfo
+            {
+                FileName = target,
+                UseShellExecute = true
+            });
+        }
+        catch (System.ComponentModel.Win32Exception) when (Environment.OSVersion.Platform == PlatformID.Unix)
+        {
+            Process.Start("xdg-open", $"\"{target.Replace('\\', '/')}\"");
+        }
     }
 
     private static bool TryActivateExistingWindow(string folderPath)

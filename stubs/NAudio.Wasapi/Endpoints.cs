@@ -14,7 +14,7 @@ public enum DeviceState { Active = 1, Disabled = 2, NotPresent = 4, Unplugged = 
 public enum AudioClientShareMode { Shared, Exclusive }
 
 /// <summary>One endpoint folder; the folder name is the FriendlyName.</summary>
-public class MMDevice : IDisposable
+public class MMDevice
 {
     internal MMDevice(string folder, DataFlow flow)
     {
@@ -24,13 +24,11 @@ public class MMDevice : IDisposable
 
     internal string Folder { get; }
 
-    public DataFlow DataFlow { get; }
+    internal DataFlow DataFlow { get; }
 
     public string FriendlyName => Path.GetFileName(Folder);
 
     public AudioSessionManager AudioSessionManager => new(DataFlow == DataFlow.Render ? Folder : null);
-
-    public void Dispose() { }
 }
 
 public class MMDeviceCollection : IEnumerable<MMDevice>
@@ -38,10 +36,6 @@ public class MMDeviceCollection : IEnumerable<MMDevice>
     private readonly List<MMDevice> _devices;
 
     internal MMDeviceCollection(List<MMDevice> devices) => _devices = devices;
-
-    public int Count => _devices.Count;
-
-    public MMDevice this[int index] => _devices[index];
 
     public IEnumerator<MMDevice> GetEnumerator() => _devices.GetEnumerator();
 
@@ -108,7 +102,7 @@ public class SessionCollection
         _renderFolder is not null && index == 0 ? new(_renderFolder) : throw new ArgumentOutOfRangeException(nameof(index));
 }
 
-public class AudioSessionControl : IDisposable
+public class AudioSessionControl
 {
     private readonly string _renderFolder;
 
@@ -117,8 +111,6 @@ public class AudioSessionControl : IDisposable
     public bool IsSystemSoundsSession => true;
 
     public SimpleAudioVolume SimpleAudioVolume => new(_renderFolder);
-
-    public void Dispose() { }
 }
 
 /// <summary>The volume lives in memory per endpoint for the life of the process, starting at 1.</summary>
