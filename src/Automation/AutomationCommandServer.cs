@@ -106,7 +106,7 @@ internal sealed class AutomationCommandServer : IDisposable
     private AutomationCommandResult Execute(AutomationCommand command)
     {
         AutomationCommandResult? result = null;
-        void Run()
+        void Run(object? _)
         {
             try
             {
@@ -120,14 +120,15 @@ internal sealed class AutomationCommandServer : IDisposable
 
         if (_context is null)
         {
-            Run();
+            Run(null);
         }
         else
         {
-            _context.Send(_ => Run(), null);
+            _context.Send(Run, null);
         }
 
-        return result ?? AutomationCommandResult.Error("No result.");
+        // Run has set it on either path.
+        return result!;
     }
 
     /// <summary>
