@@ -1251,14 +1251,24 @@ internal sealed class AudioEngine : IDisposable
             }
 
             var preRoll = _listeningBuffer.SnapshotLast(_config.AutoMode.PreRollMilliseconds);
-            SuppressSystemSoundsIfEnabled();
-            _recordingManager.Start(CurrentWaveFormat(), preRoll);
-            ClearListeningBuffer();
-            _autoRecordingActive = true;
-            _autoSilencePending = false;
-            _autoRecordingStartedAt = DateTime.Now;
-            _logger.Info("Auto: idle -> recording levelDb=" + FormatDb(rmsDb));
-            SetStatus(AirClipStatus.Recording);
+            // Under the lock SetAutoMode disarms with, so a disarm racing this packet either comes
+            // first and no clip starts, or comes after and stops the clip.
+            lock (_syncRoot)
+            {
+                if (!_autoModeArmed)
+                {
+                    return;
+                }
+
+                SuppressSystemSoundsIfEnabled();
+                _recordingManager.Start(CurrentWaveFormat(), preRoll);
+                ClearListeningBuffer();
+                _autoRecordingActive = true;
+                _autoSilencePending = false;
+                _autoRecordingStartedAt = DateTime.Now;
+                _logger.Info("Auto: idle -> recording levelDb=" + FormatDb(rmsDb));
+                SetStatus(AirClipStatus.Recording);
+            }
         }
         catch (Exception ex)
         {
@@ -1347,14 +1357,23 @@ internal sealed class AudioEngine : IDisposable
             }
 
             var preRoll = _listeningBuffer.SnapshotLast(_config.AutoMode.PreRollMilliseconds);
-            SuppressSystemSoundsIfEnabled();
-            _recordingManager.Start(CurrentWaveFormat(), preRoll);
-            ClearListeningBuffer();
-            _oneShotRecordingActive = true;
-            _oneShotSilencePending = false;
-            _oneShotRecordingStartedAt = DateTime.Now;
-            _logger.Info("OneShot: waiting -> recording levelDb=" + FormatDb(rmsDb));
-            SetStatus(AirClipStatus.OneShotRecording);
+            // As in StartAutoRecording: a cancel racing this packet wins or stops the clip.
+            lock (_syncRoot)
+            {
+                if (!_oneShotArmed)
+                {
+                    return;
+                }
+
+                SuppressSystemSoundsIfEnabled();
+                _recordingManager.Start(CurrentWaveFormat(), preRoll);
+                ClearListeningBuffer();
+                _oneShotRecordingActive = true;
+                _oneShotSilencePending = false;
+                _oneShotRecordingStartedAt = DateTime.Now;
+                _logger.Info("OneShot: waiting -> recording levelDb=" + FormatDb(rmsDb));
+                SetStatus(AirClipStatus.OneShotRecording);
+            }
         }
         catch (Exception ex)
         {

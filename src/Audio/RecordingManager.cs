@@ -26,6 +26,7 @@ internal sealed class RecordingManager : IDisposable
     private DateTime _recordingStartedAt;
     private string? _currentPath;
     private string? _writerPath;
+    private RecordingQuality _recordingQuality;
     private bool _paused;
 
     public RecordingManager(AirClip.Config.RecordingConfig config, AppLogger logger)
@@ -89,6 +90,7 @@ internal sealed class RecordingManager : IDisposable
             }
 
             var qualityPreset = RecordingQualityPresets.Get(_config.RecordingQuality);
+            _recordingQuality = _config.RecordingQuality;
             _currentPath = FileNameBuilder.BuildUniquePath(_config);
             // Presets that keep the capture format write straight to the final path; others go to
             // a temp WAV converted on Stop.
@@ -205,7 +207,8 @@ internal sealed class RecordingManager : IDisposable
             duration = DateTime.Now - _recordingStartedAt;
             currentPath = _currentPath;
             writerPath = _writerPath;
-            qualityPreset = RecordingQualityPresets.Get(_config.RecordingQuality);
+            // The take is finished in the quality it was started with, even if UpdateConfig ran since.
+            qualityPreset = RecordingQualityPresets.Get(_recordingQuality);
             _currentPath = null;
             _writerPath = null;
         }

@@ -62,6 +62,19 @@ public sealed class AudioEngineTests : IDisposable
     }
 
     [Fact]
+    public void ClipIsFinishedInTheQualityItStartedWith()
+    {
+        var recording = LoadOrCreate(_folder.ConfigPath).Recording with { OutputFolder = _folder.Path, RecordingQuality = RecordingQuality.OriginalWav };
+        var manager = new RecordingManager(recording, _folder.Logger);
+        manager.RecordingStopped += (_, e) => _clips.Add(e.FilePath);
+        manager.Start(WaveFormat.CreateIeeeFloatWaveFormat(48000, 2), [new byte[3840]]);
+        manager.UpdateConfig(recording with { RecordingQuality = RecordingQuality.CdQualityWav });
+        manager.Stop();
+
+        Assert.Equal(48000, Measure(_clips.Single()).Format.SampleRate);
+    }
+
+    [Fact]
     public void PausedAudioIsLeftOut()
     {
         var engine = Start(true, ("Recording", "CueResumePreRollMilliseconds", "0"));
