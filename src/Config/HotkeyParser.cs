@@ -51,8 +51,9 @@ internal static class HotkeyParser
             }
 
             // Any token that is neither a modifier nor a Keys name is silently skipped, and a
-            // later key token replaces an earlier one, so "A+B" yields B.
-            if (Enum.TryParse<Keys>(token, true, out var parsedKey))
+            // later key token replaces an earlier one, so "A+B" yields B. A single digit is the
+            // digit key ("1" is Keys.D1), not the Keys value 1.
+            if (Enum.TryParse<Keys>(token is [>= '0' and <= '9'] ? "D" + token : token, true, out var parsedKey))
             {
                 key = parsedKey;
             }

@@ -1,3 +1,5 @@
+using System.Globalization;
+
 namespace AirClip.Config;
 
 internal static class IniConfigLoader
@@ -133,7 +135,7 @@ internal static class IniConfigLoader
 
     private static double GetDouble(Dictionary<string, Dictionary<string, string>> values, string section, string key, double fallback)
     {
-        return double.TryParse(Get(values, section, key, fallback.ToString()), out var parsed) ? parsed : fallback;
+        return double.TryParse(Get(values, section, key, fallback.ToString()), NumberStyles.Float, CultureInfo.InvariantCulture, out var parsed) ? parsed : fallback;
     }
 
     private static bool GetBool(Dictionary<string, Dictionary<string, string>> values, string section, string key, bool fallback)
@@ -165,8 +167,8 @@ internal static class IniConfigLoader
     {
         // AudioInput is checked before Audio, and an explicit CaptureMode wins over the
         // device-name guess below. Any value other than the VB-CABLE spellings means Loopback.
-        if ((values.TryGetValue("AudioInput", out var audioInput) || values.TryGetValue("Audio", out audioInput)) &&
-            audioInput.TryGetValue("CaptureMode", out var mode))
+        if ((values.TryGetValue("AudioInput", out var audioInput) && audioInput.TryGetValue("CaptureMode", out var mode)) ||
+            (values.TryGetValue("Audio", out audioInput) && audioInput.TryGetValue("CaptureMode", out mode)))
         {
             return mode.Equals("VBCable", StringComparison.OrdinalIgnoreCase) ||
                    mode.Equals("VB-CABLE", StringComparison.OrdinalIgnoreCase) ||
@@ -176,9 +178,7 @@ internal static class IniConfigLoader
         }
 
         // Compatibility for existing configs/documentation that predate CaptureMode.
-        if ((values.TryGetValue("AudioInput", out audioInput) || values.TryGetValue("Audio", out audioInput)) &&
-            audioInput.TryGetValue("CaptureDevice", out var captureDevice) &&
-            captureDevice.Contains("CABLE Output", StringComparison.OrdinalIgnoreCase))
+        if (GetAny(values, "CaptureDevice", "", "AudioInput", "Audio").Contains("CABLE Output", StringComparison.OrdinalIgnoreCase))
         {
             return CaptureMode.VBCable;
         }
@@ -245,7 +245,7 @@ internal static class IniConfigLoader
 
     private static double GetDoubleAny(Dictionary<string, Dictionary<string, string>> values, string key, double fallback, params string[] sections)
     {
-        return double.TryParse(GetAny(values, key, fallback.ToString(), sections), out var parsed) ? parsed : fallback;
+        return double.TryParse(GetAny(values, key, fallback.ToString(), sections), NumberStyles.Float, CultureInfo.InvariantCulture, out var parsed) ? parsed : fallback;
     }
 
     public static void UpdateValue(string path, string section, string key, string value)

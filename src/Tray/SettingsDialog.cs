@@ -172,7 +172,7 @@ internal sealed class SettingsDialog : Form
             new("AudioInput", "MonitorDevice", _monitorDevice.Text),
             new("AudioInput", "SuppressSystemSoundsWhileRecording", Bool(_suppressSystemSounds.Checked)),
             new("Microphone", "MicrophoneDevice", _microphoneDevice.Text),
-            new("Microphone", "MicrophoneGainDb", ((double)_microphoneGain.Value).ToString()),
+            new("Microphone", "MicrophoneGainDb", ((double)_microphoneGain.Value).ToString(System.Globalization.CultureInfo.InvariantCulture)),
             new("AudioOutput", "OutputFolder", _outputFolder.Text),
             new("AudioOutput", "Prefix", _prefix.Text),
             new("AudioOutput", "FileNamePattern", _fileNamePattern.Text),

@@ -54,6 +54,19 @@ public class ConfigTests
         Assert.Equal(5000, config.Recording.CueResumePreRollMilliseconds);
     }
 
+    [Fact]
+    public void DecimalsReadTheSameInEveryCulture()
+    {
+        using var folder = new TestFolder();
+        folder.Write("AirClip.ini", "[Microphone]\nMicrophoneGainDb=1.5\n[AutoMode]\nStartThresholdDb=-40.5");
+        using var german = new GermanCulture();
+
+        var config = IniConfigLoader.LoadOrCreate(folder.ConfigPath);
+
+        Assert.Equal(1.5, config.Microphone.MicrophoneGainDb);
+        Assert.Equal(-40.5, config.AutoMode.StartThresholdDb);
+    }
+
     [Theory]
     [InlineData("[Recording]\nFormat=wav", "OriginalWav")]
     [InlineData("[Recording]\nMp3BitrateKbps=80", "SpeechPodcastMp3")]
@@ -87,6 +100,8 @@ public class ConfigTests
         Assert.Equal(new ParsedHotkey(HotkeyModifiers.Ctrl | HotkeyModifiers.Shift, Keys.R), hotkey);
         Assert.True(HotkeyParser.TryParse("Win+Alt+Bogus+F9", out hotkey));
         Assert.Equal(new ParsedHotkey(HotkeyModifiers.Win | HotkeyModifiers.Alt, Keys.F9), hotkey);
+        Assert.True(HotkeyParser.TryParse("Ctrl+1", out hotkey));
+        Assert.Equal(new ParsedHotkey(HotkeyModifiers.Ctrl, Keys.D1), hotkey);
         Assert.False(HotkeyParser.TryParse("Ctrl+Shift", out _));
         Assert.False(HotkeyParser.TryParse(" ", out _));
     }

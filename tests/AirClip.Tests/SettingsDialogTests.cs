@@ -9,11 +9,15 @@ public sealed class SettingsDialogTests
     /// <summary>
     /// The free edition hands the dialog a licence-filtered config (MP3 quality shown as CD WAV);
     /// saving must write every field back unchanged except the edited ones and keep the stored MP3.
+    /// Decimals are written as the ini holds them, whatever the user's culture.
     /// </summary>
     [Fact]
     public void SaveWritesTheEditedFieldsAndKeepsTheStoredProSettings()
     {
         using var folder = new TestFolder();
+        using var german = new GermanCulture();
+        IniConfigLoader.LoadOrCreate(folder.ConfigPath);
+        IniConfigLoader.UpdateValue(folder.ConfigPath, "Microphone", "MicrophoneGainDb", "1.5");
         var stored = IniConfigLoader.LoadOrCreate(folder.ConfigPath);
         var features = new FeatureAvailability(folder.FreeLicense());
         var clips = Path.Combine(folder.Path, "clips");

@@ -1,3 +1,4 @@
+using System.Globalization;
 using AirClip.Licensing;
 using AirClip.Logging;
 using AirClip.Utils;
@@ -47,4 +48,17 @@ internal sealed class TestFolder : IDisposable
         {
         }
     }
+}
+
+/// <summary>
+/// Runs the thread under German number rules until disposed: "." separates thousands and ","
+/// marks decimals.
+/// </summary>
+internal sealed class GermanCulture : IDisposable
+{
+    private readonly CultureInfo _previous = CultureInfo.CurrentCulture;
+
+    public GermanCulture() => CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+
+    public void Dispose() => CultureInfo.CurrentCulture = _previous;
 }
