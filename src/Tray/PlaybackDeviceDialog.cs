@@ -153,7 +153,14 @@ internal sealed class PlaybackDeviceDialog : Form
         using var enumerator = new MMDeviceEnumerator();
         var devices = enumerator
             .EnumerateAudioEndPoints(DataFlow.Render, DeviceState.Active)
-            .Select(device => device.FriendlyName)
+            .Select(device =>
+            {
+                // Each endpoint holds a native reference, released once its name is read.
+                using (device)
+                {
+                    return device.FriendlyName;
+                }
+            })
             .ToList();
 
         if (includeVirtualCable)

@@ -553,7 +553,7 @@ internal sealed class TrayController : IDisposable
         // A guide next to the executable takes priority. Otherwise the config folder is tried,
         // falling back to the base directory when the config path has no folder part.
         var assemblyGuide = Path.Combine(AppContext.BaseDirectory, "UserGuide.html");
-        var configGuide = Path.Combine(Path.GetDirectoryName(_configPath) ?? AppContext.BaseDirectory, "UserGuide.html");
+        var configGuide = Path.Combine(Path.GetDirectoryName(_configPath) is { Length: > 0 } configFolder ? configFolder : AppContext.BaseDirectory, "UserGuide.html");
         var path = File.Exists(assemblyGuide) ? assemblyGuide : configGuide;
         OpenFile(path, "user guide");
     }
@@ -761,7 +761,7 @@ internal sealed class TrayController : IDisposable
         // Relative log paths resolve against the config file's folder, not the working directory.
         var path = Path.IsPathRooted(configuredPath)
             ? configuredPath
-            : Path.Combine(Path.GetDirectoryName(_configPath) ?? AppContext.BaseDirectory, configuredPath);
+            : Path.Combine(Path.GetDirectoryName(_configPath) is { Length: > 0 } configFolder ? configFolder : AppContext.BaseDirectory, configuredPath);
         OpenFile(path, label);
     }
 

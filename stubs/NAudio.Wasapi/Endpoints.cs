@@ -14,7 +14,7 @@ public enum DeviceState { Active = 1, Disabled = 2, NotPresent = 4, Unplugged = 
 public enum AudioClientShareMode { Shared, Exclusive }
 
 /// <summary>One endpoint folder; the folder name is the FriendlyName.</summary>
-public class MMDevice
+public class MMDevice : IDisposable
 {
     internal MMDevice(string folder, DataFlow flow)
     {
@@ -29,6 +29,8 @@ public class MMDevice
     public string FriendlyName => Path.GetFileName(Folder);
 
     public AudioSessionManager AudioSessionManager => new(DataFlow == DataFlow.Render ? Folder : null);
+
+    public void Dispose() { }
 }
 
 public class MMDeviceCollection : IEnumerable<MMDevice>
