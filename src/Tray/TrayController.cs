@@ -553,7 +553,7 @@ internal sealed class TrayController : IDisposable
         // A guide next to the executable takes priority. Otherwise the config folder is tried,
         // falling back to the base directory when the config path has no folder part.
         var assemblyGuide = Path.Combine(AppContext.BaseDirectory, "UserGuide.html");
-        var configGuide = Path.Combine(Path.GetDirectoryName(_configPath) is { Length: > 0 } configFolder ? configFolder : AppContext.BaseDirectory, "UserGuide.html");
+        var configGuide = Path.Combine(ConfigFolder, "UserGuide.html");
         var path = File.Exists(assemblyGuide) ? assemblyGuide : configGuide;
         OpenFile(path, "user guide");
     }
@@ -756,12 +756,15 @@ internal sealed class TrayController : IDisposable
         return double.IsNegativeInfinity(value) ? "No signal" : $"{value:0.0} dB";
     }
 
+    /// <summary>The config file's folder, or the base directory when the config path has no folder part.</summary>
+    private string ConfigFolder => Path.GetDirectoryName(_configPath) is { Length: > 0 } folder ? folder : AppContext.BaseDirectory;
+
     private void OpenConfiguredFile(string configuredPath, string label)
     {
         // Relative log paths resolve against the config file's folder, not the working directory.
         var path = Path.IsPathRooted(configuredPath)
             ? configuredPath
-            : Path.Combine(Path.GetDirectoryName(_configPath) is { Length: > 0 } configFolder ? configFolder : AppContext.BaseDirectory, configuredPath);
+            : Path.Combine(ConfigFolder, configuredPath);
         OpenFile(path, label);
     }
 
