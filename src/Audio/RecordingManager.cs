@@ -18,7 +18,7 @@ internal sealed class RecordingManager : IDisposable
     /// threads are not held up.
     /// </summary>
     private readonly object _syncRoot = new();
-    private AirClip.Config.RecordingConfig _config;
+    private RecordingConfig _config;
     private readonly AppLogger _logger;
     private WaveFileWriter? _writer;
     private BlockingCollection<WriteChunk>? _writeQueue;
@@ -29,7 +29,7 @@ internal sealed class RecordingManager : IDisposable
     private RecordingQuality _recordingQuality;
     private bool _paused;
 
-    public RecordingManager(AirClip.Config.RecordingConfig config, AppLogger logger)
+    public RecordingManager(RecordingConfig config, AppLogger logger)
     {
         _config = config;
         _logger = logger;
@@ -37,7 +37,7 @@ internal sealed class RecordingManager : IDisposable
 
     public event EventHandler<RecordingStoppedEventArgs>? RecordingStopped;
 
-    public void UpdateConfig(AirClip.Config.RecordingConfig config)
+    public void UpdateConfig(RecordingConfig config)
     {
         lock (_syncRoot)
         {

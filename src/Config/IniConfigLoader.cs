@@ -14,7 +14,7 @@ internal static class IniConfigLoader
         }
 
         var values = LoadValues(path);
-        var documentsFolder = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "AirClipRecordings");
+        var documentsFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "AirClipRecordings");
 
         var audio = new AudioConfig(
             GetCaptureMode(values),
@@ -167,8 +167,8 @@ internal static class IniConfigLoader
     {
         // AudioInput is checked before Audio, and an explicit CaptureMode wins over the
         // device-name guess below. Any value other than the VB-CABLE spellings means Loopback.
-        if ((values.TryGetValue("AudioInput", out var audioInput) && audioInput.TryGetValue("CaptureMode", out var mode)) ||
-            (values.TryGetValue("Audio", out audioInput) && audioInput.TryGetValue("CaptureMode", out mode)))
+        if ((values.TryGetValue("AudioInput", out var keys) && keys.TryGetValue("CaptureMode", out var mode)) ||
+            (values.TryGetValue("Audio", out keys) && keys.TryGetValue("CaptureMode", out mode)))
         {
             return mode.Equals("VBCable", StringComparison.OrdinalIgnoreCase) ||
                    mode.Equals("VB-CABLE", StringComparison.OrdinalIgnoreCase) ||
