@@ -365,9 +365,8 @@ internal sealed class TrayController : IDisposable
             // this controller and later runs all see the same SnapBackSeconds. Capture only starts
             // after the engine has the new config.
             IniConfigLoader.UpdateValue(_configPath, "Recording", "SnapBackSeconds", seconds.ToString());
-            var config = IniConfigLoader.LoadOrCreate(_configPath);
-            _config = config;
-            _audioEngine.ApplyConfig(config);
+            _config = IniConfigLoader.LoadOrCreate(_configPath);
+            _audioEngine.ApplyConfig(_config);
             UpdateSnapBackDurationItems();
             _audioEngine.ToggleSnapBackRecording();
         }
